@@ -1,0 +1,109 @@
+using Telbeto.PaymentSystem.Sdk;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Telbeto.PaymentSystem.Rubikpara;
+
+/// <summary>
+/// Posts to the provider either as camel-cased JSON or as form fields, and reports status, body
+/// and, for JSON only, elapsed time.
+/// </summary>
+public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnumerable<KeyValuePair<string, string>>>
+{
+    /// <summary>
+    /// Shared across calls, so headers added to its defaults persist on every later request from
+    /// this client.
+    /// </summary>
+    private readonly HttpClient _httpClient;
+
+    public RubikparaSystemClient(HttpClient httpClient)
+    {
+        _httpClient = httpClient;
+    }
+
+    public Task<ExecuteResponse> ExecuteAsync(string resourceUri, object req)
+    {
+        return ExecuteAsync(resourceUri, req, null);
+    }
+
+    public async Task<ExecuteResponse> ExecuteAsync(string resourceUri, object req, Dictionary<string, string>? additionalHeaders)
+    {
+        // Extra headers go into DefaultRequestHeaders, not the single request, so they accumulate;
+        // adding an existing name appends another value rather than replacing it.
+        if (additionalHeaders != null)
+        {
+            foreach (var (key, value) in additionalHeaders)
+            {
+                _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(key, value);
+            }
+        }
+
+        // Only the POST is timed; reading the body afterwards is outside the measured span.
+        var (elapsed, response) = await StopwatchUtility.ElapsedAsync(async () =>
+        {
+            var response = await _httpClient.PostAsync(resourceUri, new StringContent(System.Text.Json.JsonSerializer.Serialize(req, JsonOptions), Encoding.UTF8, "application/json"));
+
+            return response;
+        });
+
+        var content = await response.Content.ReadAsStringAsync();
+
+        return new ExecuteResponse()
+        {
+            StatusCode = (int)response.StatusCode,
+            IsSuccessStatusCode = response.IsSuccessStatusCode,
+            ResponseContent = content,
+            Elapsed = elapsed,
+        };
+    }
+
+    /// <summary>
+    /// Form variant; unlike the JSON path it leaves Elapsed unset.
+    /// </summary>
+    public Task<ExecuteResponse> ExecuteAsync(string resourceUri, IEnumerable<KeyValuePair<string, string>> req)
+    {
+        return ExecuteAsync(resourceUri, req, null);
+    }
+
+    public async Task<ExecuteResponse> ExecuteAsync(string resourceUri, IEnumerable<KeyValuePair<string, string>> req, Dictionary<string, string> additionalHeaders)
+    {
+        if (additionalHeaders != null)
+        {
+            foreach (var (key, value) in additionalHeaders)
+            {
+                _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(key, value);
+            }
+        }
+
+        // The form-encoded fields are sent wrapped as one part of a multipart body, not as a plain
+        // form post.
+        var multipartContent = new MultipartContent
+        {
+            new FormUrlEncodedContent(req)
+        };
+
+        var response = await _httpClient.PostAsync(resourceUri, multipartContent);
+
+        var content = await response.Content.ReadAsStringAsync();
+
+        return new ExecuteResponse()
+        {
+            StatusCode = (int)response.StatusCode,
+            IsSuccessStatusCode = response.IsSuccessStatusCode,
+            ResponseContent = content
+        };
+    }
+
+    /// <summary>
+    /// Null properties are omitted, and names are camel-cased, e.g. MerchantId becomes merchantId.
+    /// </summary>
+    private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions()
+    {
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+    };
+}
