@@ -45,7 +45,7 @@ public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnume
         // Only the POST is timed; reading the body afterwards is outside the measured span.
         var (elapsed, response) = await StopwatchUtility.ElapsedAsync(async () =>
         {
-            var response = await _httpClient.PostAsync(resourceUri, new StringContent(System.Text.Json.JsonSerializer.Serialize(req, JsonOptions), Encoding.UTF8, "application/json"));
+            var response = await _httpClient.PostAsync(resourceUri, new StringContent(JsonSerializer.Serialize(req, JsonOptions), Encoding.UTF8, "application/json"));
 
             return response;
         });
