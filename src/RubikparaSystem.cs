@@ -69,7 +69,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
         var authString = _parameters.PrivateKey + random + ms + signature;
         var auth = authString.HMACSHA256((HmacKey) new Base64HmacKey(_parameters.PrivateKey)).ToBase64();
 
-        return new RubikparaSignature(ms.ToString(), auth, random);
+        return new RubikparaSignature(random, auth, ms.ToString());
     }
 
     public Task<OrderResponse> Complete3dPaymentAsync(OrderRequest model, Dictionary<string, string> form)

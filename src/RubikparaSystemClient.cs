@@ -15,8 +15,7 @@ namespace Telbeto.PaymentSystem.Rubikpara;
 public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnumerable<KeyValuePair<string, string>>>
 {
     /// <summary>
-    /// Shared across calls, so headers added to its defaults persist on every later request from
-    /// this client.
+    /// Shared across calls; extra headers go on each call's own request, not on its defaults.
     /// </summary>
     private readonly HttpClient _httpClient;
 
@@ -32,20 +31,21 @@ public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnume
 
     public async Task<ExecuteResponse> ExecuteAsync(string resourceUri, object req, Dictionary<string, string>? additionalHeaders)
     {
-        // Extra headers go into DefaultRequestHeaders, not the single request, so they accumulate;
-        // adding an existing name appends another value rather than replacing it.
+        // Extra headers go on this request alone, so each call sends only its own values.
+        var request = new HttpRequestMessage(HttpMethod.Post, resourceUri);
         if (additionalHeaders != null)
         {
             foreach (var (key, value) in additionalHeaders)
             {
-                _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(key, value);
+                request.Headers.TryAddWithoutValidation(key, value);
             }
         }
 
         // Only the POST is timed; reading the body afterwards is outside the measured span.
         var (elapsed, response) = await StopwatchUtility.ElapsedAsync(async () =>
         {
-            var response = await _httpClient.PostAsync(resourceUri, new StringContent(JsonSerializer.Serialize(req, JsonOptions), Encoding.UTF8, "application/json"));
+            request.Content = new StringContent(JsonSerializer.Serialize(req, JsonOptions), Encoding.UTF8, "application/json");
+            var response = await _httpClient.SendAsync(request);
 
             return response;
         });
@@ -71,11 +71,12 @@ public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnume
 
     public async Task<ExecuteResponse> ExecuteAsync(string resourceUri, IEnumerable<KeyValuePair<string, string>> req, Dictionary<string, string> additionalHeaders)
     {
+        var request = new HttpRequestMessage(HttpMethod.Post, resourceUri);
         if (additionalHeaders != null)
         {
             foreach (var (key, value) in additionalHeaders)
             {
-                _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(key, value);
+                request.Headers.TryAddWithoutValidation(key, value);
             }
         }
 
@@ -86,7 +87,8 @@ public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnume
             new FormUrlEncodedContent(req)
         };
 
-        var response = await _httpClient.PostAsync(resourceUri, multipartContent);
+        request.Content = multipartContent;
+        var response = await _httpClient.SendAsync(request);
 
         var content = await response.Content.ReadAsStringAsync();
 
