@@ -252,6 +252,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
         }
 
         var response = JsonSerializer.Deserialize<PaymentResponse>(p1.ResponseContent, JsonOptions.Default);
+        response.CardToken = cardTokenResult.Value;
         return new OrderResponse
         {
             Success = response.IsSucceed,

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Telbeto.PaymentSystem.Sdk.Types;
 using Telbeto.PaymentSystem.Sdk.Types.Bin;
 using Telbeto.PaymentSystem.Sdk.Types.Order;
+using Telbeto.PaymentSystem.Sdk.Types.Provision;
 using Telbeto.PaymentSystem.Sdk.Types.ReversePayment;
 using Telbeto.PaymentSystem.Sdk.Types.Reward;
 
@@ -67,12 +68,20 @@ public class RubikparaSystemTests : IDisposable
     }
 
     [Fact]
-    public async Task PreAuthorisation_IsApproved()
+    public async Task PreAuthorisation_IsApproved_AndCapturedWithItsPaymentValues()
     {
-        var result = await CreateSystem().PayAsync(Order("pre-1", 200m, OrderChargeType.PreAuth));
+        var system = CreateSystem();
+        var preAuth = await system.PayAsync(Order("pre-1", 200m, OrderChargeType.PreAuth));
 
-        Assert.True(result.Success, result.Content);
-        Assert.Equal("PreAuth 200", result.ResponseAsDictionary["Description"]);
+        var capture = await system.ProvisionCommitAsync(new ProvisionCommitModel
+        {
+            OrderId = "pre-1", Amount = 120m, Currency = Lira, PaymentValues = preAuth.ResponseAsDictionary
+        });
+
+        Assert.True(preAuth.Success, preAuth.Content);
+        Assert.Equal("PreAuth 200", preAuth.ResponseAsDictionary["Description"]);
+        Assert.True(capture.Success, capture.Content);
+        Assert.Equal("PostAuth 120", capture.ResponseAsDictionary["Description"]);
     }
 
     [Fact]

@@ -9,6 +9,7 @@ namespace Telbeto.PaymentSystem.Rubikpara.Model
         public string ProvisionNumber { get; set; }
         public string Description { get; set; }
         public BankResponse BankResponse { get; set; }
+        public string CardToken { get; set; }
 
     }
 }
