@@ -167,7 +167,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
         {
             ResultType = ResultType.Successful,
             ResponseAsDictionary = XmlSerialize.Serialize(ptr).Convert(),
-            Success = ptr.ReturnStatus != "NoAction" && ptr.TransactionStatus == "Success"
+            Success = ptr.ReturnStatus == "NoAction" && ptr.TransactionStatus == "Success"
         };
     }
 

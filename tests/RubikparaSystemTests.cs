@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Telbeto.PaymentSystem.Sdk.Types;
 using Telbeto.PaymentSystem.Sdk.Types.Bin;
 using Telbeto.PaymentSystem.Sdk.Types.Order;
+using Telbeto.PaymentSystem.Sdk.Types.OrderCheck;
 using Telbeto.PaymentSystem.Sdk.Types.Provision;
 using Telbeto.PaymentSystem.Sdk.Types.ReversePayment;
 using Telbeto.PaymentSystem.Sdk.Types.Reward;
@@ -85,15 +86,22 @@ public class RubikparaSystemTests : IDisposable
     }
 
     [Fact]
-    public async Task Refund_ReversesTheWholeOrder()
+    public async Task Refund_ReversesTheWholeOrder_AndInquiryTellsPaidFromRefunded()
     {
         var system = CreateSystem();
-        await system.PayAsync(Order("refund-1", 80m));
+        var payment = await system.PayAsync(Order("refund-1", 80m));
+        var query = new OrderStatusQuery {OrderId = "refund-1", PaymentValues = payment.ResponseAsDictionary};
 
+        var paid = await system.InquiryOrderAsync(query);
         var refund = await system.RefundAsync(new RefundRequest {OrderId = "refund-1"});
+        var refunded = await system.InquiryOrderAsync(query);
 
+        Assert.True(paid.Success);
+        Assert.Equal("8000", paid.ResponseAsDictionary["Amount"]);
         Assert.True(refund.Success, refund.Content);
         Assert.Equal("80 returned", refund.ResponseAsDictionary["ReturnMessage"]);
+        Assert.False(refunded.Success);
+        Assert.Equal("Reversed", refunded.ResponseAsDictionary["ReturnStatus"]);
     }
 
     [Fact]
