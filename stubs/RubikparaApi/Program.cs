@@ -25,7 +25,11 @@ IResult? Refuse(Func<string, string?> value)
         : Fail(conversationId, "Unauthorized", "The keys or the signature do not match.", 401);
 }
 
-IResult? RefuseHeaders(HttpRequest request) => Refuse(name => request.Headers[name].ToString());
+IResult? RefuseHeaders(HttpRequest request, out string conversationId)
+{
+    conversationId = request.Headers["ConversationId"].ToString();
+    return Refuse(name => request.Headers[name].ToString());
+}
 
 static IResult Fail(string? conversationId, string code, string message, int status = 200) =>
     Results.Json(new {IsSucceed = false, ConversationId = conversationId, ErrorCode = code, ErrorMessage = message}, statusCode: status);
@@ -56,8 +60,7 @@ app.MapPost("v1/tokens", async (HttpRequest request) =>
 
 app.MapPost("v1/payments/provision", (HttpRequest request, Body body) =>
 {
-    if (RefuseHeaders(request) is { } refused) return refused;
-    var id = request.Headers["ConversationId"].ToString();
+    if (RefuseHeaders(request, out var id) is { } refused) return refused;
     if (body.TransactionType == null)
     {
         // Installment pricing: one row per installment count, under the card network of the BIN.
@@ -110,8 +113,7 @@ app.MapPost("v1/payments/provision", (HttpRequest request, Body body) =>
 
 app.MapPost("v1/payments/inquire", (HttpRequest request, Body body) =>
 {
-    if (RefuseHeaders(request) is { } refused) return refused;
-    var id = request.Headers["ConversationId"].ToString();
+    if (RefuseHeaders(request, out var id) is { } refused) return refused;
     lock (orders)
     {
         if (!orders.TryGetValue(body.OrderId ?? "", out var order) || order.ConversationId != body.ConversationId)
@@ -138,8 +140,7 @@ app.MapPost("v1/payments/return", (HttpRequest request, Body body) => Reverse(re
 
 IResult Reverse(HttpRequest request, Body body, bool whole)
 {
-    if (RefuseHeaders(request) is { } refused) return refused;
-    var id = request.Headers["ConversationId"].ToString();
+    if (RefuseHeaders(request, out var id) is { } refused) return refused;
     lock (orders)
     {
         if (!orders.TryGetValue(body.OrderId ?? "", out var order))
@@ -162,8 +163,7 @@ IResult Reverse(HttpRequest request, Body body, bool whole)
 // Points: 1% of the card's approved payments, less the loyalty amount it spent.
 app.MapPost("v1/payments/pointInquiry", (HttpRequest request, Body body) =>
 {
-    if (RefuseHeaders(request) is { } refused) return refused;
-    var id = request.Headers["ConversationId"].ToString();
+    if (RefuseHeaders(request, out var id) is { } refused) return refused;
     lock (orders)
     {
         if (body.CardToken == null || !cards.TryGetValue(body.CardToken, out var card))
