@@ -40,8 +40,9 @@ static object Bank() => new {BankRrnNo = Digits(12), BankTansId = Digits(10), Ba
 
 static int Minor(decimal amount) => (int) Math.Round(amount * 100);
 
+// Every second digit from the right is doubled; a two-digit product counts as the sum of its digits.
 static bool Luhn(string number) => number.Length > 0 && number.All(char.IsAsciiDigit) && number.Reverse()
-    .Select((c, i) => i % 2 == 0 ? c - '0' : (c - '0') * 2 > 9 ? (c - '0') * 2 - 9 : (c - '0') * 2).Sum() % 10 == 0;
+    .Select((c, i) => (c - '0') * (i % 2 + 1)).Sum(d => d / 10 + d % 10) % 10 == 0;
 
 app.MapPost("v1/tokens", async (HttpRequest request) =>
 {
@@ -102,7 +103,7 @@ app.MapPost("v1/payments/provision", (HttpRequest request, Body body) =>
             return Fail(id, "InvalidTransactionType", "The transaction type is unknown.");
         }
 
-        order.Provisions.Add(new Provision(body.Amount, body.TransactionType, DateTime.UtcNow.ToString("s")));
+        order.Provisions.Add(new Provision(body.Amount, body.TransactionType));
         return Results.Json(new
         {
             IsSucceed = true, ConversationId = id, order.OrderId, ProvisionNumber = Digits(9),
@@ -151,7 +152,7 @@ IResult Reverse(HttpRequest request, Body body, bool whole)
             return Fail(id, "NothingToReturn", $"{left} can be returned.");
         order.Returned += amount;
         order.ReturnStatus = whole ? "Reversed" : "Returned";
-        order.Provisions.Add(new Provision(amount, whole ? "Reverse" : "Return", DateTime.UtcNow.ToString("s")));
+        order.Provisions.Add(new Provision(amount, whole ? "Reverse" : "Return"));
         return Results.Json(new
         {
             IsSucceed = true, ConversationId = id, ProvisionNumber = Digits(9), ReturnMessage = $"{amount} returned",
@@ -179,7 +180,10 @@ app.Run();
 record Body(decimal Amount, string? Bin, string? CardToken, string? TransactionType, string? OrderId,
     string? ConversationId, decimal LoyaltyAmount, int InstallmentNumber, string? Currency);
 
-record Provision(decimal Amount, string TransactionType, string TransactionDate);
+record Provision(decimal Amount, string TransactionType)
+{
+    public string TransactionDate { get; } = DateTime.UtcNow.ToString("s");
+}
 
 record Order(string OrderId, string Type, decimal Amount, decimal LoyaltyAmount, string CardToken,
     string ConversationId, int Installments, string? Currency)
