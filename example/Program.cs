@@ -18,8 +18,8 @@ const string usage = """
            preauth <orderId> <amount> <cardNumber> <month> <year> <cvv>
            capture <orderId> <amount>
            inquiry <orderId>
-           refund <orderId>
-           void <orderId> <amount>
+           refund <orderId> <amount>
+           void <orderId>
            points <cardNumber> <month> <year> <cvv>
     """;
 var httpClient = new HttpClient();
@@ -68,11 +68,11 @@ while (Console.ReadLine() is { } line)
                 var status = await system.InquiryOrderAsync(new OrderStatusQuery {OrderId = a[1], PaymentValues = payments.GetValueOrDefault(a[1], [])});
                 Print(new OrderResponse {Success = status.Success, ResponseAsDictionary = status.ResponseAsDictionary});
                 break;
-            case "refund" when a.Length >= 2:
-                Print(await system.RefundAsync(new RefundRequest {OrderId = a[1]}));
+            case "refund" when a.Length >= 3:
+                Print(await system.RefundAsync(new RefundRequest {OrderId = a[1], Amount = Amount(a[2])}));
                 break;
-            case "void" when a.Length >= 3:
-                Print(await system.VoidAsync(new VoidRequest {OrderId = a[1], Amount = Amount(a[2])}));
+            case "void" when a.Length >= 2:
+                Print(await system.VoidAsync(new VoidRequest {OrderId = a[1]}));
                 break;
             case "points" when a.Length >= 5:
                 var points = await system.RewardQueryAsync(new RewardQuery {CreditCard = Card(a[1..]), Currency = lira});

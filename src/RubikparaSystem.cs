@@ -316,12 +316,13 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             ["ClientIpAddress"] = model.IP
         };
 
-        // Refund and void use different endpoints, "reverse" and "return"; only the void call
-        // sends an amount.
-        var p1 = await _sender.ExecuteAsync("v1/payments/reverse",
+        // Refund and void use different endpoints, "return" and "reverse"; only the refund call
+        // sends an amount, since a void cancels the whole order.
+        var p1 = await _sender.ExecuteAsync("v1/payments/return",
             new
             {
                 OrderId = model.OrderId,
+                Amount = model.Amount,
                 Currency = "TR"
             },
             args);
@@ -366,11 +367,10 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             ["ClientIpAddress"] = model.IP
         };
 
-        var p1 = await _sender.ExecuteAsync("v1/payments/return",
+        var p1 = await _sender.ExecuteAsync("v1/payments/reverse",
             new
             {
                 OrderId = model.OrderId,
-                Amount = model.Amount,
                 Currency = "TR"
             },
             args);

@@ -86,35 +86,38 @@ public class RubikparaSystemTests : IDisposable
     }
 
     [Fact]
-    public async Task Refund_ReversesTheWholeOrder_AndInquiryTellsPaidFromRefunded()
+    public async Task Refund_ReturnsTheAmountSent_RefusesMoreThanIsLeft_AndInquiryTellsPaidFromRefunded()
     {
         var system = CreateSystem();
         var payment = await system.PayAsync(Order("refund-1", 80m));
         var query = new OrderStatusQuery {OrderId = "refund-1", PaymentValues = payment.ResponseAsDictionary};
 
         var paid = await system.InquiryOrderAsync(query);
-        var refund = await system.RefundAsync(new RefundRequest {OrderId = "refund-1"});
+        var refund = await system.RefundAsync(new RefundRequest {OrderId = "refund-1", Amount = 30m});
+        var tooMuch = await system.RefundAsync(new RefundRequest {OrderId = "refund-1", Amount = 60m});
         var refunded = await system.InquiryOrderAsync(query);
 
         Assert.True(paid.Success);
         Assert.Equal("8000", paid.ResponseAsDictionary["Amount"]);
         Assert.True(refund.Success, refund.Content);
-        Assert.Equal("80 returned", refund.ResponseAsDictionary["ReturnMessage"]);
+        Assert.Equal("30 returned", refund.ResponseAsDictionary["ReturnMessage"]);
+        Assert.False(tooMuch.Success);
+        Assert.Equal("NothingToReturn", tooMuch.Error.Code);
         Assert.False(refunded.Success);
-        Assert.Equal("Reversed", refunded.ResponseAsDictionary["ReturnStatus"]);
+        Assert.Equal("Returned", refunded.ResponseAsDictionary["ReturnStatus"]);
     }
 
     [Fact]
-    public async Task Void_ReturnsTheAmountSent_AndRefusesMoreThanIsLeft()
+    public async Task Void_CancelsTheWholeOrder_Once()
     {
         var system = CreateSystem();
         await system.PayAsync(Order("void-1", 100m));
 
-        var first = await system.VoidAsync(new VoidRequest {OrderId = "void-1", Amount = 40m});
-        var second = await system.VoidAsync(new VoidRequest {OrderId = "void-1", Amount = 70m});
+        var first = await system.VoidAsync(new VoidRequest {OrderId = "void-1"});
+        var second = await system.VoidAsync(new VoidRequest {OrderId = "void-1"});
 
         Assert.True(first.Success, first.Content);
-        Assert.Equal("40 returned", first.ResponseAsDictionary["ReturnMessage"]);
+        Assert.Equal("100 returned", first.ResponseAsDictionary["ReturnMessage"]);
         Assert.False(second.Success);
         Assert.Equal("NothingToReturn", second.Error.Code);
     }

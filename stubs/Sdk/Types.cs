@@ -152,6 +152,7 @@ namespace Telbeto.PaymentSystem.Sdk.Types.ReversePayment
     public class RefundRequest
     {
         public string OrderId { get; set; }
+        public decimal Amount { get; set; }
         public string IP { get; set; }
     }
 
@@ -162,7 +163,6 @@ namespace Telbeto.PaymentSystem.Sdk.Types.ReversePayment
     public class VoidRequest
     {
         public string OrderId { get; set; }
-        public decimal Amount { get; set; }
         public string IP { get; set; }
     }
 
