@@ -144,7 +144,10 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
 
         // The conversation id used here is the one stored with the original payment, not the fresh
         // one from this request's signature.
-        query.PaymentValues.TryGetXmlNodePath("ConversationId", out var conversationId);
+        if (!query.PaymentValues.TryGetXmlNodePath("ConversationId", out var conversationId))
+        {
+            return OrderStatusResult.ErrorOnQuery;
+        }
 
         var p1 = await _sender.ExecuteAsync("v1/payments/inquire",
             new
@@ -198,9 +201,10 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             return new Response<string> {Error = HttpError.New(p1.ResponseContent, (HttpStatusCode) p1.StatusCode), Value = p1.ResponseContent};
         }
         
+        using var document = JsonDocument.Parse(p1.ResponseContent);
         return new Response<string>
         {
-            Value = JsonDocument.Parse(p1.ResponseContent).RootElement.GetProperty("cardToken")
+            Value = document.RootElement.GetProperty("cardToken")
                 .GetString()
         };
         
@@ -276,7 +280,10 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
 
         // Capturing reuses the card token stored with the pre-authorisation's payment values; no
         // new token is created.
-        model.PaymentValues.TryGetXmlNodePath("CardToken", out var cardToken);
+        if (!model.PaymentValues.TryGetXmlNodePath("CardToken", out var cardToken))
+        {
+            return new ProvisionCommitResponse {Error = new SystemError {Message = "The payment values hold no CardToken."}};
+        }
         var p1 = await _sender.ExecuteAsync("v1/payments/provision",
             new
             {
