@@ -98,7 +98,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
         };
         // Installment pricing uses the provision endpoint with only amount and BIN; no card token
         // or transaction type is sent.
-        var p1 = await _sender.ExecuteAsync("v1/payments/provision",
+        var result = await _sender.ExecuteAsync("v1/payments/provision",
             new
             {
                 Amount = query.Amount,
@@ -108,12 +108,12 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
 
         // A failed HTTP call yields an empty list rather than an error, so callers cannot tell "no
         // installments" from "query failed".
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
             return Array.Empty<CommRateResult>();
         }
 
-        var response = JsonSerializer.Deserialize<InstallmentResponse>(p1.ResponseContent, JsonOptions.Default);
+        var response = JsonSerializer.Deserialize<InstallmentResponse>(result.ResponseContent, JsonOptions.Default);
         // Pricing lists of all loyalty programs are flattened into one result list; each net
         // amount is total minus commission, e.g. total 1000 with commission 25 gives net 975.
         var rp = response.LoyaltyInstallmentPricing.SelectMany(x => x.InstallmentPricings)
@@ -149,7 +149,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             return OrderStatusResult.ErrorOnQuery;
         }
 
-        var p1 = await _sender.ExecuteAsync("v1/payments/inquire",
+        var result = await _sender.ExecuteAsync("v1/payments/inquire",
             new
             {
                 ConversationId = conversationId.Value,
@@ -158,19 +158,19 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             },
             args);
 
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
             return OrderStatusResult.ErrorOnQuery;
         }
 
-        var ptr = JsonSerializer.Deserialize<TransactionInquiryResponse>(
-            p1.ResponseContent, JsonOptions.Default);
+        var response = JsonSerializer.Deserialize<TransactionInquiryResponse>(
+            result.ResponseContent, JsonOptions.Default);
 
         return new OrderStatusResult
         {
             ResultType = ResultType.Successful,
-            ResponseAsDictionary = XmlSerialize.Serialize(ptr).Convert(),
-            Success = ptr.ReturnStatus == "NoAction" && ptr.TransactionStatus == "Success"
+            ResponseAsDictionary = XmlSerialize.Serialize(response).Convert(),
+            Success = response.ReturnStatus == "NoAction" && response.TransactionStatus == "Success"
         };
     }
 
@@ -181,7 +181,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
     private async Task<Response<string>> createCardTokenAsync(CreditCard card)
     {
         var auth = createAuthSignature();
-        var p1 = await _sender.ExecuteAsync("v1/tokens",
+        var result = await _sender.ExecuteAsync("v1/tokens",
             new Dictionary<string, string>
             {
                 ["CardNumber"] = card.CardNumber,
@@ -195,13 +195,13 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
                 ["MerchantNumber"] = _parameters.MerchantId
             });
 
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
             // On failure the raw response body is returned as the value so callers can surface it.
-            return new Response<string> {Error = HttpError.New(p1.ResponseContent, (HttpStatusCode) p1.StatusCode), Value = p1.ResponseContent};
+            return new Response<string> {Error = HttpError.New(result.ResponseContent, (HttpStatusCode) result.StatusCode), Value = result.ResponseContent};
         }
         
-        using var document = JsonDocument.Parse(p1.ResponseContent);
+        using var document = JsonDocument.Parse(result.ResponseContent);
         return new Response<string>
         {
             Value = document.RootElement.GetProperty("cardToken")
@@ -231,7 +231,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             ["ClientIpAddress"] = order.IP
         };
 
-        var p1 = await _sender.ExecuteAsync("v1/payments/provision",
+        var result = await _sender.ExecuteAsync("v1/payments/provision",
             new
             {
                 Amount = order.TotalAmount,
@@ -250,17 +250,17 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
                 NameOnCard = order.CreditCard.CardHolderName
             }, args);
 
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
-            return new OrderResponse {Error = new SystemError {Message = p1.ResponseContent}, Content = p1.ResponseContent};
+            return new OrderResponse {Error = new SystemError {Message = result.ResponseContent}, Content = result.ResponseContent};
         }
 
-        var response = JsonSerializer.Deserialize<PaymentResponse>(p1.ResponseContent, JsonOptions.Default);
+        var response = JsonSerializer.Deserialize<PaymentResponse>(result.ResponseContent, JsonOptions.Default);
         response.CardToken = cardTokenResult.Value;
         return new OrderResponse
         {
             Success = response.IsSucceed,
-            Content = p1.ResponseContent,
+            Content = result.ResponseContent,
             ResponseAsDictionary = XmlSerialize.Serialize(response).Convert()
         };
     }
@@ -284,7 +284,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
         {
             return new ProvisionCommitResponse {Error = new SystemError {Message = "The payment values hold no CardToken."}};
         }
-        var p1 = await _sender.ExecuteAsync("v1/payments/provision",
+        var result = await _sender.ExecuteAsync("v1/payments/provision",
             new
             {
                 Amount = model.Amount,
@@ -295,16 +295,16 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
                 Language = model.TwoLetterLanguage
             }, args);
 
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
-            return new ProvisionCommitResponse {Error = new SystemError {Message = p1.ResponseContent}, Content = p1.ResponseContent};
+            return new ProvisionCommitResponse {Error = new SystemError {Message = result.ResponseContent}, Content = result.ResponseContent};
         }
 
-        var response = JsonSerializer.Deserialize<PaymentResponse>(p1.ResponseContent, JsonOptions.Default);
+        var response = JsonSerializer.Deserialize<PaymentResponse>(result.ResponseContent, JsonOptions.Default);
         return new ProvisionCommitResponse
         {
             Success = response.IsSucceed,
-            Content = p1.ResponseContent,
+            Content = result.ResponseContent,
             ResponseAsDictionary = XmlSerialize.Serialize(response).Convert()
         };
     }
@@ -325,7 +325,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
 
         // Refund and void use different endpoints, "return" and "reverse"; only the refund call
         // sends an amount, since a void cancels the whole order.
-        var p1 = await _sender.ExecuteAsync("v1/payments/return",
+        var result = await _sender.ExecuteAsync("v1/payments/return",
             new
             {
                 OrderId = model.OrderId,
@@ -334,17 +334,17 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             },
             args);
 
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
-            return new RefundResponse {Error = new SystemError {Message = p1.ResponseContent}, Content = p1.ResponseContent};
+            return new RefundResponse {Error = new SystemError {Message = result.ResponseContent}, Content = result.ResponseContent};
         }
 
-        var response = JsonSerializer.Deserialize<ReverseResponse>(p1.ResponseContent, JsonOptions.Default);
+        var response = JsonSerializer.Deserialize<ReverseResponse>(result.ResponseContent, JsonOptions.Default);
         // An error object is always set from the response fields, even when the refund succeeded,
         // so Success is what tells the outcome.
         return new RefundResponse
         {
-            Content = p1.ResponseContent,
+            Content = result.ResponseContent,
             Error = new SystemError(response.ErrorCode, response.ErrorMessage),
             ResponseAsDictionary = XmlSerialize.Serialize(response).Convert(),
             Success = response.IsSucceed
@@ -374,7 +374,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             ["ClientIpAddress"] = model.IP
         };
 
-        var p1 = await _sender.ExecuteAsync("v1/payments/reverse",
+        var result = await _sender.ExecuteAsync("v1/payments/reverse",
             new
             {
                 OrderId = model.OrderId,
@@ -382,24 +382,24 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             },
             args);
 
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
             return new VoidResponse
             {
                 Error = new SystemError
                 {
-                    Message = p1.ResponseContent,
-                    HttpStatusCode = (HttpStatusCode) p1.StatusCode
+                    Message = result.ResponseContent,
+                    HttpStatusCode = (HttpStatusCode) result.StatusCode
                 },
-                Content = p1.ResponseContent
+                Content = result.ResponseContent
             };
         }
 
-        var response = JsonSerializer.Deserialize<ReverseResponse>(p1.ResponseContent, JsonOptions.Default);
+        var response = JsonSerializer.Deserialize<ReverseResponse>(result.ResponseContent, JsonOptions.Default);
 
         return new VoidResponse
         {
-            Content = p1.ResponseContent,
+            Content = result.ResponseContent,
             Error = new SystemError {Code = response.ErrorCode, Message = response.ErrorMessage},
             ResponseAsDictionary = XmlSerialize.Serialize(response).Convert(),
             Success = response.IsSucceed
@@ -428,7 +428,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             ["ClientIpAddress"] = query.IP
         };
 
-        var p1 = await _sender.ExecuteAsync("v1/payments/pointInquiry",
+        var result = await _sender.ExecuteAsync("v1/payments/pointInquiry",
             new
             {
                 CardToken = cardToken.Value,
@@ -437,12 +437,12 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
             },
             args);
 
-        if (!p1.IsSuccessStatusCode)
+        if (!result.IsSuccessStatusCode)
         {
             return RewardQueryResult.QueryError;
         }
 
-        var response = JsonSerializer.Deserialize<RewardInquiryResponse>(p1.ResponseContent, JsonOptions.Default);
+        var response = JsonSerializer.Deserialize<RewardInquiryResponse>(result.ResponseContent, JsonOptions.Default);
 
         return new RewardQueryResult
         {
