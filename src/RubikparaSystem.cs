@@ -61,13 +61,13 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
         var random = RandomString.MakeUrlFriendly(RandomString.Create(32));
         // The time-based part of the signature is the public key followed by the same millisecond
         // value that is sent as the conversation id, so the two must come from one clock reading.
-        var signature = (_parameters.PublicKey + ms).HMACSHA256((HmacKey) new Base64HmacKey(_parameters.PrivateKey))
+        var signature = (_parameters.PublicKey + ms).HMACSHA256(new Base64HmacKey(_parameters.PrivateKey))
             .ToBase64();
         // The final auth value chains private key, nonce, milliseconds and the first signature in
         // this exact order; reordering or reading the clock again gives a signature that no longer
         // matches the sent values.
         var authString = _parameters.PrivateKey + random + ms + signature;
-        var auth = authString.HMACSHA256((HmacKey) new Base64HmacKey(_parameters.PrivateKey)).ToBase64();
+        var auth = authString.HMACSHA256(new Base64HmacKey(_parameters.PrivateKey)).ToBase64();
 
         return new RubikparaSignature(random, auth, ms.ToString());
     }
@@ -116,7 +116,7 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
         var response = JsonSerializer.Deserialize<InstallmentResponse>(result.ResponseContent, JsonOptions.Default);
         // Pricing lists of all loyalty programs are flattened into one result list; each net
         // amount is total minus commission, e.g. total 1000 with commission 25 gives net 975.
-        var rp = response.LoyaltyInstallmentPricing.SelectMany(x => x.InstallmentPricings)
+        return response.LoyaltyInstallmentPricing.SelectMany(x => x.InstallmentPricings)
             .Select(x => new CommRateResult
             {
                 CardProgram = query.Bin.Level,
@@ -124,9 +124,8 @@ public class RubikparaSystem : SystemBase, ICardPaymentModule, IReversePaymentMo
                 Installment = x.InstallmentNumber,
                 PaidAmount = x.TotalAmount,
                 NetAmount = x.TotalAmount - x.CommissionAmount
-            });
-
-        return rp.ToArray();
+            })
+            .ToArray();
     }
 
     public async Task<OrderStatusResult> InquiryOrderAsync(OrderStatusQuery query)

@@ -45,9 +45,7 @@ public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnume
         var (elapsed, response) = await StopwatchUtility.ElapsedAsync(async () =>
         {
             request.Content = new StringContent(JsonSerializer.Serialize(req, JsonOptions), Encoding.UTF8, "application/json");
-            var response = await _httpClient.SendAsync(request);
-
-            return response;
+            return await _httpClient.SendAsync(request);
         });
 
         var content = await response.Content.ReadAsStringAsync();
@@ -82,12 +80,10 @@ public class RubikparaSystemClient : ISystemClient<object>, ISystemClient<IEnume
 
         // The form-encoded fields are sent wrapped as one part of a multipart body, not as a plain
         // form post.
-        var multipartContent = new MultipartContent
+        request.Content = new MultipartContent
         {
             new FormUrlEncodedContent(req)
         };
-
-        request.Content = multipartContent;
         var response = await _httpClient.SendAsync(request);
 
         var content = await response.Content.ReadAsStringAsync();
